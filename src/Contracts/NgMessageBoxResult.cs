@@ -1,0 +1,7 @@
+namespace GalraNo.AuditMessageRecovery.Contracts
+{
+    /// <summary>
+    /// The result type selected by the user
+    /// </summary>
+    public enum NgMessageBoxResult { Ok, Cancel, Yes, No }
+}
