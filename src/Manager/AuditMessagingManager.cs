@@ -5,7 +5,6 @@ using GalraNo.AuditMessageRecovery.Models;
 using GalraNo.Audit.Transport;
 using GalraNo.Contract.Audit.Common;
 using GalraNo.Contract.Audit.Messaging;
-using GalraNo.Core.Configuration;
 using GalraNo.Core.Cryptography;
 using GalraNo.Core.Logging;
 using System;
