@@ -16,6 +16,7 @@ namespace GalraNo.Core.Cryptography
         public static string sNG_PASSWORD_KEY = "GalraNo stand-in audit password";
 
         private const int SaltSize = 16;
+        private const int IvSize = 16;
         private const int TagSize = 32;
 
         public static string EncryptAES(string plainText, string password)
@@ -60,8 +61,7 @@ namespace GalraNo.Core.Cryptography
 
         public static byte[] DecryptAES(byte[] cipher, string password)
         {
-            int ivSize = 16;
-            if (cipher == null || cipher.Length < SaltSize + ivSize + TagSize + 16)
+            if (cipher == null || cipher.Length < SaltSize + IvSize + TagSize + 16)
             {
                 throw new CryptographicException("The cipher text is too short.");
             }
@@ -81,10 +81,10 @@ namespace GalraNo.Core.Cryptography
             using (var aes = Aes.Create())
             {
                 aes.Key = key;
-                aes.IV = cipher.Skip(SaltSize).Take(ivSize).ToArray();
+                aes.IV = cipher.Skip(SaltSize).Take(IvSize).ToArray();
                 using (var decryptor = aes.CreateDecryptor())
                 {
-                    int start = SaltSize + ivSize;
+                    int start = SaltSize + IvSize;
                     return decryptor.TransformFinalBlock(cipher, start, bodyLength - start);
                 }
             }

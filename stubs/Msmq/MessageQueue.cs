@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace System.Messaging
 {
-    public class MessageQueue : IDisposable
+    public class MessageQueue
     {
         private readonly string _machine;
         private readonly string _queueName;
@@ -161,10 +161,6 @@ namespace System.Messaging
         }
 
         public void Close()
-        {
-        }
-
-        public void Dispose()
         {
         }
 
