@@ -84,7 +84,14 @@ namespace System.Messaging
 
         public Message Peek(TimeSpan timeout)
         {
-            return First() ?? throw new MessageQueueException(MessageQueueErrorCode.IOTimeout);
+            try
+            {
+                return PeekByLookupId(MessageLookupAction.First, 0);
+            }
+            catch (InvalidOperationException)
+            {
+                throw new MessageQueueException(MessageQueueErrorCode.IOTimeout);
+            }
         }
 
         public Message Receive(TimeSpan timeout)
@@ -162,20 +169,6 @@ namespace System.Messaging
 
         public void Close()
         {
-        }
-
-        private Message First()
-        {
-            foreach (long lookupId in QueueStore.LookupIds(_directory))
-            {
-                var message = QueueStore.Read(_directory, lookupId);
-                if (message != null)
-                {
-                    return message;
-                }
-            }
-
-            return null;
         }
 
         private static long LookupIdOf(string id)
