@@ -826,6 +826,12 @@ namespace GalraNo.AuditMessageRecovery.Manager
                             Label = message.Label
                         };
 
+                        if (message.Formatter == "MsmqJsonMessageFormatter")
+                        {
+                            List<MsmqHeader> headers = [new() { HeaderName = "Formatter", HeaderValue = "MsmqJsonMessageFormatter" }];
+                            msmqMessage.Extension = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(headers));
+                        }
+
                         queue.Send(msmqMessage, MessageQueueTransactionType.Single);
                         Logger.Info($"Imported message with ID [{message.Id}].");
 

@@ -148,7 +148,7 @@ namespace GalraNo.AuditMessageRecovery.Services
         {
             var msgs = new List<AuditMessage>();
 
-            // Only the Id, label, body and body type are copied. Size, LookupId and Formatter are
+            // Only the Id, label, body, body type and formatter are copied. Size and LookupId are
             // left unset on imported messages.
             foreach (AuditMessageViewModel message in auditMessages)
             {
@@ -157,7 +157,8 @@ namespace GalraNo.AuditMessageRecovery.Services
                     Id = message.MessageId,
                     Label = message.Label,
                     MessageContent = message.MessageBody,
-                    BodyType = message.BodyType
+                    BodyType = message.BodyType,
+                    Formatter = message.Formatter
                 });
             }
 

@@ -70,12 +70,14 @@ namespace GalraNo.AuditMessageRecovery.Tests
             Assert.Empty(Contents(formatName));
         }
 
-        [Fact]
-        public async Task ImportBringsEveryDataFileIntoThePrivateQueueOnce()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task ImportBringsEveryDataFileIntoThePrivateQueueOnce(bool json)
         {
             string source = CreatePrivate();
             string destination = CreatePrivate(".auditmessaging.failedqueue");
-            var sent = Send(PrivateFormatName(source), 5);
+            var sent = Send(PrivateFormatName(source), 5, json);
             var original = Contents(PrivateFormatName(source));
             string masterFile = await Export(await Private(source), 2, int.MaxValue);
 
