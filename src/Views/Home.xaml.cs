@@ -66,4 +66,13 @@ public partial class Home : UserControl
             viewModel.SelectedItem = e.NewValue;
         }
     }
+
+    /// <summary>
+    /// Selects the right-clicked node before its context menu opens, so that the menu's command acts on it.
+    /// </summary>
+    private void TreeViewItem_OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        ((TreeViewItem)sender).IsSelected = true;
+        e.Handled = true;
+    }
 }
