@@ -187,6 +187,7 @@ namespace System.Messaging
     {
         private readonly string _directory;
         private List<long> _ids;
+        private int _next;
         private long _position;
 
         internal MessageEnumerator(string directory)
@@ -198,17 +199,18 @@ namespace System.Messaging
 
         public bool MoveNext()
         {
-            for (int pass = 0; pass < 2; pass++)
+            for (int pass = _ids == null ? 1 : 0; pass < 2; pass++)
             {
-                if (_ids == null || pass == 1)
+                if (pass == 1)
                 {
-                    _ids = QueueStore.LookupIds(_directory);
+                    _ids = QueueStore.LookupIds(_directory).Where(id => id > _position).ToList();
+                    _next = 0;
                 }
 
-                foreach (long id in _ids.Where(id => id > _position))
+                while (_next < _ids.Count)
                 {
-                    _position = id;
-                    Current = QueueStore.Read(_directory, id);
+                    _position = _ids[_next++];
+                    Current = QueueStore.Read(_directory, _position);
                     if (Current != null)
                     {
                         return true;
