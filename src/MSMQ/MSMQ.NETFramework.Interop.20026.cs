@@ -20,8 +20,8 @@ namespace MSMQ
     }
 
     /// <summary>
-    /// An embedded COM interop type. The GUID and DispIds must match the native MSMQManagement
-    /// interface, or calls will bind to the wrong members.
+    /// An embedded COM interop type. The GUID, DispIds and vtable gaps (for the members left out)
+    /// must match the native MSMQManagement interface, or calls will bind to the wrong members.
     /// </summary>
     [
         global::System.Runtime.InteropServices.TypeIdentifierAttribute(),
@@ -52,6 +52,8 @@ namespace MSMQ
                     global::System.Runtime.InteropServices.MarshalAsAttribute(global::System.Runtime.InteropServices.UnmanagedType.Struct)]
                 ref object FormatName);
 
+        void _VtblGap1_1();
+
         [global::System.Runtime.InteropServices.DispIdAttribute(2)]
         string Machine
         {
@@ -67,6 +69,8 @@ namespace MSMQ
             [global::System.Runtime.InteropServices.DispIdAttribute(3)]
             get;
         }
+
+        void _VtblGap2_2();
 
         /// <summary>
         /// Extensions.QueueState checks this value and reads no further state for local queues.
