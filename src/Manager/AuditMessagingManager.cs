@@ -952,7 +952,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                         destinationQueue.Send(message, MessageQueueTransactionType.Single);
                         Logger.Info($"Copied message with ID [{message.Id}] to destination.");
 
-                        PurgeMessage(sourceQueue);
+                        PurgeMessage(sourceQueue, message.Id);
                         Logger.Info($"Purged message with ID [{message.Id}] from source.");
                     }
 
@@ -1024,11 +1024,12 @@ namespace GalraNo.AuditMessageRecovery.Manager
         /// Purges a message from a queue
         /// </summary>
         /// <param name="queue">The queue to purge a message from.</param>
-        private void PurgeMessage(MessageQueue queue)
+        /// <param name="messageId">The id of the message to purge.</param>
+        private void PurgeMessage(MessageQueue queue, string messageId)
         {
             try
             {
-                queue.Receive(TimeSpan.Zero);
+                queue.ReceiveById(messageId, TimeSpan.Zero);
             }
             catch (MessageQueueException err)
             {

@@ -94,18 +94,6 @@ namespace System.Messaging
             }
         }
 
-        public Message Receive(TimeSpan timeout)
-        {
-            while (true)
-            {
-                var message = Peek(timeout);
-                if (QueueStore.Delete(_directory, message.LookupId))
-                {
-                    return message;
-                }
-            }
-        }
-
         public Message PeekById(string id)
         {
             var message = PeekByLookupId(LookupIdOf(id));
@@ -120,6 +108,21 @@ namespace System.Messaging
             return QueueStore.Delete(_directory, message.LookupId)
                 ? message
                 : throw new InvalidOperationException($"Message [{id}] is not in the queue.");
+        }
+
+        /// <summary>
+        /// A message that is not in the queue times out at once, whatever the timeout.
+        /// </summary>
+        public Message ReceiveById(string id, TimeSpan timeout)
+        {
+            try
+            {
+                return ReceiveById(id);
+            }
+            catch (InvalidOperationException)
+            {
+                throw new MessageQueueException(MessageQueueErrorCode.IOTimeout);
+            }
         }
 
         public Message PeekByLookupId(long lookupId)
