@@ -661,6 +661,10 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
                     await RefreshQueuesWithinBusyProgress();
                     HideBusyProgress(succeeded ? "The message(s) were imported successfully." : string.Empty);
                 }
+                else
+                {
+                    HideBusyProgress();
+                }
             }
         }
 
