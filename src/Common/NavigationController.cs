@@ -20,10 +20,13 @@ namespace GalraNo.AuditMessageRecovery.Common
                 // The outgoing view model is disposed, but it is still stored as
                 // PreviousViewModel. Anyone who reads that property gets a disposed instance.
                 _previousViewModel = _currentViewModel;
-                _currentViewModel?.Dispose();
+                if (_currentViewModel != value)
+                {
+                    _currentViewModel?.Dispose();
+                }
                 _currentViewModel = value;
                 // This event fires on every assignment, even when the same view model is assigned
-                // again, and in that case the view model has just been disposed.
+                // again, which is then kept undisposed.
                 OnCurrentViewModelChanged();
             }
         }
