@@ -38,8 +38,7 @@ namespace GalraNo.AuditMessageRecovery.Common
         /// </summary>
         public static int MessageCount(this MessageQueue messageQueue)
         {            
-            // MessageEnumerator is IDisposable, but this one is never disposed here.
-            var enumerator = messageQueue.GetMessageEnumerator2();            
+            using var enumerator = messageQueue.GetMessageEnumerator2();            
 
             int messageCount = 0;
             while (enumerator.MoveNext())
