@@ -571,6 +571,7 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
             }
 
             IsLoading = true;
+            int pageSize = _currentPageSize;
 
             try
             {
@@ -601,8 +602,12 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
 
                 // The page is stored under the page number the service reports, not the one
                 // requested, and this happens before the staleness check. A fetch that a newer
-                // navigation has superseded still fills the cache, even though it is not shown.
-                AddPageToCache(page.CurrentPage, page.Messages);
+                // navigation has superseded still fills the cache, even though it is not shown,
+                // unless the page size has changed since, as its page was cut at the old size.
+                if (pageSize == _currentPageSize)
+                {
+                    AddPageToCache(page.CurrentPage, page.Messages);
+                }
 
                 // A newer request has started while this one was running - discard the results
                 if (requestId != _loadRequestId)
@@ -886,7 +891,19 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
             details.AppendLine($"Hash Code:\t{HashCode}");
             details.AppendLine($"Hash Version:\t{HashVersion}");
 
-            Clipboard.SetText(details.ToString());
+            try
+            {
+                Clipboard.SetText(details.ToString());
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex.ToString());
+                DialogServices.ShowMessageBox("An error occurred while copying the audit details to the clipboard.\nPlease try again.",
+                    "GalraNo",
+                    NgMessageBoxButtons.Ok,
+                    NgIconType.Error);
+                return;
+            }
 
             IsCopied = true;
             // The "Copied" flag stays set for two seconds and then clears. A second copy within
