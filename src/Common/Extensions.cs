@@ -60,8 +60,7 @@ namespace GalraNo.AuditMessageRecovery.Common
                 // does not declare it.
                 int outgoingQueueState = (int)queueManager.GetType().InvokeMember("State", BindingFlags.GetProperty, null, queueManager, null);
 
-                string state = GetMsmqOutgoingQueueState(outgoingQueueState);
-                return state;
+                return GetMsmqOutgoingQueueState(outgoingQueueState);
             }
             catch (Exception ex)
             {

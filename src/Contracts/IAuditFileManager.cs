@@ -27,7 +27,7 @@ namespace GalraNo.AuditMessageRecovery.Contracts
         /// <summary>
         /// The result is reported through FileValidationResponse, not by throwing.
         /// </summary>
-        Task<FileValidationResponse> ValidateFile<TModel>(string filePath, IProgress<GalraNo.AuditMessageRecovery.Common.TransferProgress> progress = null);
+        Task<FileValidationResponse> ValidateFile<TModel>(string filePath, IProgress<TransferProgress> progress = null);
 
         void DeleteDirectory(string path, bool recursive);
     }

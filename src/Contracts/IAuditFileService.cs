@@ -43,7 +43,7 @@ namespace GalraNo.AuditMessageRecovery.Contracts
         /// Check this before ImportDataFile. It covers the extension, missing data files, the hash,
         /// the schema version and whether the file was already imported.
         /// </summary>
-        Task<FileValidationResponse> ValidateAuditMessageFile(string filePath, IProgress<GalraNo.AuditMessageRecovery.Common.TransferProgress> progress = null);
+        Task<FileValidationResponse> ValidateAuditMessageFile(string filePath, IProgress<TransferProgress> progress = null);
         string GetMessageFileName(string queueName);
         /// <summary>
         /// With recursive set to true, the sub-folder of data files is deleted as well.

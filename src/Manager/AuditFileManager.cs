@@ -22,7 +22,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
         /// Files are written and read without a byte order mark, so the envelope text starts
         /// directly with the JSON and the round trip compares the same characters.
         /// </summary>
-        private static readonly System.Text.Encoding FileEncoding = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
+        private static readonly Encoding FileEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
         #endregion Private Fields
 
         #region Public Methods
@@ -60,8 +60,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
         {
             return Task.Factory.StartNew(() =>
             {
-                var deserializedMessage = JsonConvert.DeserializeObject<List<AuditMessage>>(ReadEncryptedEnvelope(fullPath));
-                return deserializedMessage;
+                return JsonConvert.DeserializeObject<List<AuditMessage>>(ReadEncryptedEnvelope(fullPath));
             });
         }
 
@@ -69,8 +68,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
         {
             return Task.Factory.StartNew(() =>
             {
-                var deserializedMasterFile = JsonConvert.DeserializeObject<List<ExportFileInfo>>(ReadEncryptedEnvelope(filePath));
-                return deserializedMasterFile;
+                return JsonConvert.DeserializeObject<List<ExportFileInfo>>(ReadEncryptedEnvelope(filePath));
             });
         }
 
@@ -87,7 +85,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
 
             var envelope = new FileEnvelope
             {
-                SchemaVersion = 1,
+                SchemaVersion = FileEnvelope.CurrentSchemaVersion,
                 EncryptedPayload = encryptedPayload,
                 ContentHash = ComputeHash(encryptedPayload),
                 ExportMachineId = Environment.MachineName,
@@ -105,7 +103,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
             }
 
             var envelopeJson = JsonConvert.SerializeObject(envelope);
-            System.IO.File.WriteAllText(fileFullPath, envelopeJson, FileEncoding);
+            File.WriteAllText(fileFullPath, envelopeJson, FileEncoding);
             Logger.Trace($"[ExportDebug] Exported to [{fileFullPath}] on machine [{envelope.ExportMachineId}] by user [{envelope.ExportUsername}] at [{envelope.ExportedAtUtc}]. Framework: {envelope.DotNetFrameworkVersion}");
         }
 
@@ -122,7 +120,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
         /// </summary>
         private static string ReadEncryptedEnvelope(string fileFullPath)
         {
-            var envelopeText = System.IO.File.ReadAllText(fileFullPath, FileEncoding);
+            var envelopeText = File.ReadAllText(fileFullPath, FileEncoding);
             // The logged length is a character count of the decoded text, which can differ from
             // the byte size of the file.
             Logger.Trace($"[ImportDebug] Reading file [{fileFullPath}], file size: {envelopeText.Length} bytes, first 50 chars: {envelopeText.Substring(0, Math.Min(50, envelopeText.Length))}");
@@ -155,11 +153,11 @@ namespace GalraNo.AuditMessageRecovery.Manager
                 
                 // Only versions above 1 are rejected; a missing SchemaVersion deserializes as 0
                 // and still passes this check.
-                if (envelope.SchemaVersion > 1)
+                if (envelope.SchemaVersion > FileEnvelope.CurrentSchemaVersion)
                 {
                     throw new SchemaVersionMismatchException(
                         $"File [{fileFullPath}] has schema version [{envelope.SchemaVersion}], " +
-                        $"which is newer than the version [{1}] supported by this build.");
+                        $"which is newer than the version [{FileEnvelope.CurrentSchemaVersion}] supported by this build.");
                 }
 
                 // The hash covers the encrypted payload text, not the plaintext, so integrity is
