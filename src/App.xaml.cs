@@ -31,9 +31,9 @@ namespace GalraNo.AuditMessageRecovery
 
             Logger.Info("LogLevel is " + GlobalSettings.LogLevel);
 
-            var naviagtionController = BootStrapper.BootStrapper.Container.Resolve<INavigationController>();
+            var navigationController = BootStrapper.BootStrapper.Container.Resolve<INavigationController>();
 
-            MainWindow = new MainWindow { DataContext = new MainViewModel(naviagtionController) };
+            MainWindow = new MainWindow { DataContext = new MainViewModel(navigationController) };
             // MainWindow subscribes its own Closing handler in its constructor, so that handler
             // runs before this one and saves the window state even when this one cancels the
             // close.

@@ -112,7 +112,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
         {
             return Task.Factory.StartNew(() => 
             {
-                object transactionType = Type.Missing;
+                object pathName = Type.Missing;
                 object hostName = SystemInformation.ComputerName;
                 List<AuditQueue> outgoingQueues = [];
                 MSMQ.MSMQApplication queueInfo = new();
@@ -122,7 +122,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                     MSMQ.MSMQManagement queueManager = new();
                     object queueName = queue;
 
-                    queueManager.Init(ref hostName, ref transactionType, ref queueName);
+                    queueManager.Init(ref hostName, ref pathName, ref queueName);
 
                     if (!queueManager.IsLocal)
                     {
@@ -253,8 +253,8 @@ namespace GalraNo.AuditMessageRecovery.Manager
                         return null;
                     }
 
-                    byte[] audiEventBytes = NGEncrypt.DecryptAES(((GalraNoAuditMessage)body).Message, NGEncrypt.sNG_PASSWORD_KEY);
-                    body = TransportHelper.ByteArrayToObject(audiEventBytes, message.Formatter is MsmqJsonMessageFormatter);
+                    byte[] auditEventBytes = NGEncrypt.DecryptAES(((GalraNoAuditMessage)body).Message, NGEncrypt.sNG_PASSWORD_KEY);
+                    body = TransportHelper.ByteArrayToObject(auditEventBytes, message.Formatter is MsmqJsonMessageFormatter);
 
                     return (AuditEventLog)body;
                 }
@@ -277,7 +277,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
             return Task.Factory.StartNew(() => 
             {
                 MessageQueue queue = null;
-                List<AuditMessage> outgoingQueueMessageList = [];
+                List<AuditMessage> privateQueueMessageList = [];
 
                 try
                 {
@@ -285,7 +285,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                     queue.MessageReadPropertyFilter.Extension = true;
 
                     using MessageEnumerator messageEnumerator = queue.GetMessageEnumerator2();
-                    while (outgoingQueueMessageList.Count < messageCount && messageEnumerator.MoveNext(TimeSpan.Zero))
+                    while (privateQueueMessageList.Count < messageCount && messageEnumerator.MoveNext(TimeSpan.Zero))
                     {
                         Message message = messageEnumerator.Current;
                         message.Formatter = GetFormatter(message.Extension);
@@ -293,7 +293,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                         byte[] messageContent = new byte[message.BodyStream.Length];
                         message.BodyStream.Read(messageContent, 0, messageContent.Length);
 
-                        outgoingQueueMessageList.Add(new()
+                        privateQueueMessageList.Add(new()
                         {
                             Id = message.Id,
                             Label = message.Label,
@@ -303,7 +303,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                             Formatter = message.Formatter.GetType().Name
                         });
 
-                        progress?.Report(outgoingQueueMessageList.Count);
+                        progress?.Report(privateQueueMessageList.Count);
                     }
                 }
                 catch (Exception)
@@ -315,7 +315,7 @@ namespace GalraNo.AuditMessageRecovery.Manager
                     queue?.Close();
                 }
 
-                return outgoingQueueMessageList;
+                return privateQueueMessageList;
             });
         }
 
@@ -772,8 +772,8 @@ namespace GalraNo.AuditMessageRecovery.Manager
                         return null;
                     }
 
-                    byte[] audiEventBytes = NGEncrypt.DecryptAES(((GalraNoAuditMessage)body).Message, NGEncrypt.sNG_PASSWORD_KEY);
-                    body = TransportHelper.ByteArrayToObject(audiEventBytes, message.Formatter is MsmqJsonMessageFormatter);
+                    byte[] auditEventBytes = NGEncrypt.DecryptAES(((GalraNoAuditMessage)body).Message, NGEncrypt.sNG_PASSWORD_KEY);
+                    body = TransportHelper.ByteArrayToObject(auditEventBytes, message.Formatter is MsmqJsonMessageFormatter);
 
                     return (AuditEventLog)body;
                 }

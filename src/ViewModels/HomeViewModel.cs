@@ -252,9 +252,9 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
             var entryAssemblyFileName = Assembly.GetEntryAssembly().GetName().Name;
             // The entry assembly's description is only used as the product name in the upgrade
             // prompt.
-            var assemblyName = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)
+            var descriptionAttribute = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)
                 .FirstOrDefault() as AssemblyDescriptionAttribute;
-            var description = assemblyName.Description;
+            var description = descriptionAttribute.Description;
             var currentVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
             var list = new List<ComponentVersionInfo>();
 

@@ -16,10 +16,10 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
         private readonly INavigationController _navigationController;
         private readonly IAuditMessagingService _auditMessagingService;
 
-        public MainViewModel(INavigationController navigationManager)
+        public MainViewModel(INavigationController navigationController)
         {
             _auditMessagingService = BootStrapper.BootStrapper.Container.Resolve<IAuditMessagingService>();
-            _navigationController = navigationManager;
+            _navigationController = navigationController;
             _navigationController.CurrentViewModelChanged += OnCurrentViewModelChanged;
 
             // The service is checked once, at construction; starting it later does not switch the
@@ -30,7 +30,7 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
             }
             else
             {
-                _navigationController.CurrentViewModel = new MsmqServiceNotRunningViewModel(navigationManager);
+                _navigationController.CurrentViewModel = new MsmqServiceNotRunningViewModel(navigationController);
             }
         }
 
