@@ -571,7 +571,6 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
             }
 
             IsLoading = true;
-            int pageSize = _currentPageSize;
 
             try
             {
@@ -604,7 +603,7 @@ namespace GalraNo.AuditMessageRecovery.ViewModels
                 // requested, and this happens before the staleness check. A fetch that a newer
                 // navigation has superseded still fills the cache, even though it is not shown,
                 // unless the page size has changed since, as its page was cut at the old size.
-                if (pageSize == _currentPageSize)
+                if (page.PageSize == _currentPageSize)
                 {
                     AddPageToCache(page.CurrentPage, page.Messages);
                 }
